@@ -56,8 +56,8 @@ public partial class MainWindow : Window
         // The mode is chosen when the dialog opens. The licence state is refreshed only when the
         // dialog reports success.
         var mode = vm.IsLicenseBlocking
-            ? ActivationWindow.Mode.Blocking
-            : ActivationWindow.Mode.Voluntary;
+            ? ActivationWindow.Mode.TrialExpired
+            : ActivationWindow.Mode.Optional;
         var dialog = new ActivationWindow(mode);
         await dialog.ShowDialog(this);
         if (dialog.DialogResult)

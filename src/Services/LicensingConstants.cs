@@ -16,6 +16,11 @@ namespace WindowsNotificationFixer.Services
         public const string BuyUrlBase = "https://brivolia.com/buy.html";
 
         /// <summary>
+        /// The program's website, the address the main window's link opens.
+        /// </summary>
+        public const string WebsiteUrl = "https://vendor-site.example";
+
+        /// <summary>
         /// PEM text with CRLF line breaks, holding the public key that license verification checks
         /// signatures against.
         /// </summary>
