@@ -133,12 +133,11 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                     ? TaskSchedulerService.InstallLogonTask()
                     : TaskSchedulerService.Uninstall();
 
-                // On failure the stored value is kept. Raising the change makes a bound toggle
-                // snap back to it.
+                // On failure the stored value is kept, and a bound toggle snaps back to it.
                 if (!r.Success)
                 {
                     AppendLog($"Autostart change failed (exit {r.ExitCode}). {r.StdErr.Trim()}");
-                    OnPropertyChanged();
+                    SnapBackAutostart(value);
                     return;
                 }
 
@@ -151,10 +150,24 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             catch (Exception ex)
             {
                 AppendLog("Autostart change failed: " + ex.Message);
+                SnapBackAutostart(value);
             }
             // Also raised after an exception, so the view re-reads the unchanged setting.
             OnPropertyChanged();
         }
+    }
+
+    /// <summary>
+    /// A TwoWay binding updates its control only when the value it last sent changes, so it is
+    /// sent the refused value and then the stored one.
+    /// </summary>
+    private void SnapBackAutostart(bool refused)
+    {
+        var stored = _settings.AutostartEnabled;
+        _settings.AutostartEnabled = refused;
+        OnPropertyChanged(nameof(AutostartEnabled));
+        _settings.AutostartEnabled = stored;
+        OnPropertyChanged(nameof(AutostartEnabled));
     }
 
     public bool StartMinimized
