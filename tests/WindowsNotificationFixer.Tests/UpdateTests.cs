@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
@@ -41,6 +42,12 @@ public class UpdateTests : Sandbox
         await WaitUntil(() => server.Requests.Length == 2);
         await Task.Delay(300);
         Assert.Empty(again.OwnedWindows);
+
+        // The offer stays pending: on a day not yet prompted, bringing the window back shows it.
+        File.Delete(DataFile("settings.json"));
+        App.ShowMainWindow();
+        await WaitUntil(() => again.OwnedWindows.OfType<UpdateAvailableWindow>().Any());
+        again.OwnedWindows.OfType<UpdateAvailableWindow>().Single().Close();
     }
 
     [Theory]
