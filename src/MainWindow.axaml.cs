@@ -20,14 +20,11 @@ public partial class MainWindow : Window
         InitializeComponent();
 
         // Version label (from InformationalVersion, build metadata after '+' dropped)
-        var infoVersion = Assembly.GetExecutingAssembly()
-            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "1.0.0";
         var versionLabel = this.FindControl<TextBlock>("VersionLabel");
         if (versionLabel is not null)
         {
             // Example: "1.4.0+9f2c" shows as "v1.4.0". A string without '+' is used whole.
-            var classVersion = infoVersion.Split('+')[0];
-            versionLabel.Text = $"v{classVersion}";
+            versionLabel.Text = $"v{UpdateCheckService.CurrentVersion()}";
         }
 
         Opened += (_, _) =>

@@ -412,7 +412,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
 
     private void OpenWebsite()
     {
-        StartShell("https://vendor-site.example");
+        StartShell(LicensingConstants.WebsiteUrl);
     }
 
     private void StartShell(string url)

@@ -17,13 +17,11 @@ public class AutostartTests : Sandbox
     private static CheckBox AutostartBox(Window window)
         => Find<CheckBox>(window, c => (c.Content as string)?.StartsWith("Start with Windows") == true);
 
-    private static void SaveAutostart(bool enabled)
+    private static void SaveAutostart(bool enabled) => ChangeSettings(s =>
     {
-        var settings = SettingsService.Load();
-        settings.AutostartEnabled = enabled;
-        settings.HeartbeatUrl = TestServer.Nowhere;
-        SettingsService.Save(settings);
-    }
+        s.AutostartEnabled = enabled;
+        s.HeartbeatUrl = TestServer.Nowhere;
+    });
 
     private static void CreateTask(string command)
         => Process.Start("schtasks.exe", ["/Create", "/F", "/TN", "WindowsNotificationFixer", "/SC", "ONLOGON",

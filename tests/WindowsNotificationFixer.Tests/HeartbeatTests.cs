@@ -8,18 +8,11 @@ namespace WindowsNotificationFixer.Tests;
 
 public class HeartbeatTests : Sandbox
 {
-    private static void PointHeartbeatAt(string url)
-    {
-        var settings = SettingsService.Load();
-        settings.HeartbeatUrl = url;
-        SettingsService.Save(settings);
-    }
-
     [Fact]
     public void A_quiet_run_sends_one_heartbeat_with_the_product_and_version()
     {
         using var server = new TestServer("ok");
-        PointHeartbeatAt(server.Url + "heartbeat");
+        ChangeSettings(s => s.HeartbeatUrl = server.Url + "heartbeat");
 
         Assert.Equal(0, Program.Main([Program.ArgRunOnceQuiet]));
 
@@ -29,7 +22,7 @@ public class HeartbeatTests : Sandbox
     [Fact]
     public async Task A_failed_heartbeat_throws_and_in_the_background_only_reaches_the_log()
     {
-        PointHeartbeatAt(TestServer.Nowhere);
+        ChangeSettings(s => s.HeartbeatUrl = TestServer.Nowhere);
 
         await Assert.ThrowsAsync<HttpRequestException>(TelemetryService.SendHeartbeatAsync);
 

@@ -8,6 +8,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using WindowsNotificationFixer.Services;
 
 namespace WindowsNotificationFixer.Tests;
 
@@ -40,6 +41,13 @@ public abstract class Sandbox : IDisposable
     protected string StandIn(params string[] parts) => Path.Combine([DataHome, "windows-stand-in", .. parts]);
 
     protected string DataFile(string name) => Path.Combine(DataHome, "WindowsNotificationFixer", name);
+
+    protected static void ChangeSettings(Action<Settings> change)
+    {
+        var settings = SettingsService.Load();
+        change(settings);
+        SettingsService.Save(settings);
+    }
 
     protected string[] OpenedUrls()
         => File.Exists(StandIn("opened-urls.txt")) ? File.ReadAllLines(StandIn("opened-urls.txt")) : [];

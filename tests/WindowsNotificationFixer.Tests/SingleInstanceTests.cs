@@ -18,9 +18,7 @@ public class SingleInstanceTests : Sandbox
     [AvaloniaFact]
     public async Task A_second_launch_brings_back_the_hidden_window_of_the_first()
     {
-        var settings = SettingsService.Load();
-        settings.StartMinimized = true;
-        SettingsService.Save(settings);
+        ChangeSettings(s => s.StartMinimized = true);
         var window = StartApp();
         Assert.False(window.IsVisible);
 

@@ -11,18 +11,11 @@ namespace WindowsNotificationFixer.Tests;
 
 public class UpdateTests : Sandbox
 {
-    private static void PointUpdateCheckAt(string url)
-    {
-        var settings = SettingsService.Load();
-        settings.UpdateCheckUrl = url;
-        SettingsService.Save(settings);
-    }
-
     [AvaloniaFact]
     public async Task Once_the_giveaway_is_over_a_newer_version_is_offered_over_the_main_window_once_a_day()
     {
         using var server = new TestServer("99.0.0\n");
-        PointUpdateCheckAt(server.Url + "latest-version.txt");
+        ChangeSettings(s => s.UpdateCheckUrl = server.Url + "latest-version.txt");
 
         var window = StartApp();
 
@@ -57,7 +50,7 @@ public class UpdateTests : Sandbox
     public async Task Only_a_newer_version_is_offered_and_no_server_offers_none(string? served, string? offered)
     {
         using var server = new TestServer(served ?? "");
-        PointUpdateCheckAt(served is null ? TestServer.Nowhere : server.Url);
+        ChangeSettings(s => s.UpdateCheckUrl = served is null ? TestServer.Nowhere : server.Url);
 
         var info = await UpdateCheckService.CheckAsync();
 
