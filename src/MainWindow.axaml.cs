@@ -59,8 +59,9 @@ public partial class MainWindow : Window
         await dialog.ShowDialog(this);
         if (dialog.DialogResult)
             vm.RefreshLicenseState();
-        // Show any pending update dialog once activation has closed.
-        App.TryShowUpdateDialog();
+        // Show any pending update dialog once activation has closed. ShowDialog ends before the
+        // dialog leaves OwnedWindows, so the call is posted to run after that.
+        Dispatcher.UIThread.Post(App.TryShowUpdateDialog);
     }
 
     private void InitializeComponent()

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -41,6 +42,28 @@ public class UpdateTests : Sandbox
         App.ShowMainWindow();
         await WaitUntil(() => again.OwnedWindows.OfType<UpdateAvailableWindow>().Any());
         again.OwnedWindows.OfType<UpdateAvailableWindow>().Single().Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_pending_offer_shows_once_the_activation_dialog_it_waited_for_is_cancelled()
+    {
+        if (DateTime.UtcNow < LicensingConstants.GiveawayExpiryUtc) return;
+        using var server = new TestServer("99.0.0\n");
+        ChangeSettings(s => s.UpdateCheckUrl = server.Url + "latest-version.txt");
+        var key = StandIn("registry", "HKEY_LOCAL_MACHINE", "SOFTWARE", "Microsoft", "Cryptography");
+        Directory.CreateDirectory(key);
+        File.WriteAllText(Path.Combine(key, "MachineGuid"), "");
+
+        var window = StartApp();
+        // Waited out without await, so Cancel comes in the dispatcher context the window awaits the
+        // dialog in, as in the running program.
+        for (var i = 0; i < 200 && server.Requests.Length == 0; i++) Thread.Sleep(50);
+        Thread.Sleep(300);
+        var activation = window.OwnedWindows.OfType<ActivationWindow>().Single();
+        Click(activation, Find<Button>(activation, b => b.Content is "Cancel"));
+
+        await WaitUntil(() => window.OwnedWindows.OfType<UpdateAvailableWindow>().Any(), 5);
+        window.OwnedWindows.OfType<UpdateAvailableWindow>().Single().Close();
     }
 
     [Theory]
