@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Runtime.Versioning;
 using Avalonia.Controls;
 using Avalonia.Input;

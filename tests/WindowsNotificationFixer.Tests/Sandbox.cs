@@ -42,6 +42,14 @@ public abstract class Sandbox : IDisposable
 
     protected string DataFile(string name) => Path.Combine(DataHome, "WindowsNotificationFixer", name);
 
+    /// <summary>Leaves this PC's MachineGuid empty in the registry stand-in, so it can't be verified.</summary>
+    protected void BlankMachineId()
+    {
+        var key = StandIn("registry", "HKEY_LOCAL_MACHINE", "SOFTWARE", "Microsoft", "Cryptography");
+        Directory.CreateDirectory(key);
+        File.WriteAllText(Path.Combine(key, "MachineGuid"), "");
+    }
+
     protected static void ChangeSettings(Action<Settings> change)
     {
         var settings = SettingsService.Load();

@@ -50,9 +50,7 @@ public class UpdateTests : Sandbox
         if (DateTime.UtcNow < LicensingConstants.GiveawayExpiryUtc) return;
         using var server = new TestServer("99.0.0\n");
         ChangeSettings(s => s.UpdateCheckUrl = server.Url + "latest-version.txt");
-        var key = StandIn("registry", "HKEY_LOCAL_MACHINE", "SOFTWARE", "Microsoft", "Cryptography");
-        Directory.CreateDirectory(key);
-        File.WriteAllText(Path.Combine(key, "MachineGuid"), "");
+        BlankMachineId();
 
         var window = StartApp();
         // Waited out without await, so Cancel comes in the dispatcher context the window awaits the
