@@ -33,6 +33,9 @@ public partial class MainWindow : Window
 
             if (DataContext is MainWindowViewModel vm)
             {
+                // Opened comes again each time the window is shown from the tray, so the handler is
+                // taken off first and one request opens one dialog.
+                vm.ActivationRequested -= OnActivationRequested;
                 vm.ActivationRequested += OnActivationRequested;
                 // A licence that is already blocking at open shows the activation dialog straight
                 // away.
