@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -86,7 +87,7 @@ public partial class App : Application
             // The update check runs off the UI thread, and the dialog is posted back to it.
             if (DateTime.UtcNow >= LicensingConstants.GiveawayExpiryUtc)
             {
-                _ = System.Threading.Tasks.Task.Run(async () =>
+                _ = Task.Run(async () =>
                 {
                     var info = await UpdateCheckService.CheckAsync().ConfigureAwait(false);
                     if (info is null) return;
@@ -117,12 +118,12 @@ public partial class App : Application
             if (_updateDialogOpen) return;
             if (!MainWindowRef.IsVisible) return;
             if (MainWindowRef.OwnedWindows.Count > 0) return;
-            if (WindowsNotificationFixer.Services.UpdateCheckService.AlreadyPromptedToday()) return;
+            if (UpdateCheckService.AlreadyPromptedToday()) return;
             // Clearing the pending update and marking today before the dialog opens stops repeat
             // calls from opening a second prompt.
             _pendingUpdate = null;
             _updateDialogOpen = true;
-            WindowsNotificationFixer.Services.UpdateCheckService.MarkPromptedToday();
+            UpdateCheckService.MarkPromptedToday();
             try
             {
                 var w = new UpdateAvailableWindow(info.Current, info.Latest);
@@ -135,7 +136,7 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            WindowsNotificationFixer.Services.GlobalErrorHandler.Report("Update prompt failed", ex);
+            GlobalErrorHandler.Report("Update prompt failed", ex);
         }
     }
 
@@ -163,7 +164,7 @@ public partial class App : Application
         MarkExitingForReal("tray Exit");
         Dispatcher.UIThread.Post(() =>
         {
-            if (Avalonia.Application.Current?.ApplicationLifetime
+            if (Current?.ApplicationLifetime
                 is IClassicDesktopStyleApplicationLifetime desktop)
             {
                 desktop.Shutdown();
