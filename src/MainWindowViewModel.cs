@@ -25,8 +25,8 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    private void OnPropertyChanged([CallerMemberName] string? n = null)
-        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    private void OnPropertyChanged([CallerMemberName] string? propertyName = null)
+        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
     public bool   LicenseChipShowCta    { get; private set; }
     public bool   IsLicenseChipVisible  { get; private set; }
@@ -41,7 +41,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
 
     public RelayCommand ActivateLicenseCommand { get; }
 
-    public event System.EventHandler? ActivationRequested;
+    public event EventHandler? ActivationRequested;
 
     public MainWindowViewModel()
     {
@@ -76,7 +76,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         // IsLicenseBlocking.
         RefreshLicenseState();
         ActivateLicenseCommand = new RelayCommand(
-            () => ActivationRequested?.Invoke(this, System.EventArgs.Empty),
+            () => ActivationRequested?.Invoke(this, EventArgs.Empty),
             () => _license.Status != LicenseService.Status.Licensed);
 
         AppendLog("Ready.");
@@ -405,7 +405,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             catch (Exception ex)
             {
                 // background timer crashed — at least log it instead of silent death
-                WindowsNotificationFixer.Services.GlobalErrorHandler.Report("Timer tick failed", ex);
+                GlobalErrorHandler.Report("Timer tick failed", ex);
             }
         });
     }
@@ -491,15 +491,15 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                 // Three days or fewer switch the chip to the warning palette.
                 if (r.DaysLeft <= 3)
                 {
-                    LicenseChipForeground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0xfb, 0x92, 0x3c));
-                    LicenseChipBackground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0x2a, 0x1b, 0x0e));
-                    LicenseChipBorder     = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0xc2, 0x41, 0x0c));
+                    LicenseChipForeground = new SolidColorBrush(Color.FromRgb(0xfb, 0x92, 0x3c));
+                    LicenseChipBackground = new SolidColorBrush(Color.FromRgb(0x2a, 0x1b, 0x0e));
+                    LicenseChipBorder     = new SolidColorBrush(Color.FromRgb(0xc2, 0x41, 0x0c));
                 }
                 else
                 {
-                    LicenseChipForeground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0x93, 0xc5, 0xfd));
-                    LicenseChipBackground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0x0e, 0x1f, 0x36));
-                    LicenseChipBorder     = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0x1e, 0x3a, 0x5f));
+                    LicenseChipForeground = new SolidColorBrush(Color.FromRgb(0x93, 0xc5, 0xfd));
+                    LicenseChipBackground = new SolidColorBrush(Color.FromRgb(0x0e, 0x1f, 0x36));
+                    LicenseChipBorder     = new SolidColorBrush(Color.FromRgb(0x1e, 0x3a, 0x5f));
                 }
                 IsLicenseChipVisible = true;
                 IsLicenseBlocking = false;
@@ -509,9 +509,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                 LicenseChipText = "Free period ended";
                 LicenseChipCta = "Activate now";
                 LicenseChipShowCta = true;
-                LicenseChipForeground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0xf8, 0x71, 0x71));
-                LicenseChipBackground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0x2a, 0x12, 0x12));
-                LicenseChipBorder     = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0x99, 0x1b, 0x1b));
+                LicenseChipForeground = new SolidColorBrush(Color.FromRgb(0xf8, 0x71, 0x71));
+                LicenseChipBackground = new SolidColorBrush(Color.FromRgb(0x2a, 0x12, 0x12));
+                LicenseChipBorder     = new SolidColorBrush(Color.FromRgb(0x99, 0x1b, 0x1b));
                 IsLicenseChipVisible = true;
                 // Blocking disables Run now and the timer toggle through their can-execute checks,
                 // and RunNowAsync also checks it.
@@ -522,9 +522,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                 LicenseChipText = "Machine not verifiable";
                 LicenseChipCta = "";
                 LicenseChipShowCta = false;
-                LicenseChipForeground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0xf8, 0x71, 0x71));
-                LicenseChipBackground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0x2a, 0x12, 0x12));
-                LicenseChipBorder     = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromRgb(0x99, 0x1b, 0x1b));
+                LicenseChipForeground = new SolidColorBrush(Color.FromRgb(0xf8, 0x71, 0x71));
+                LicenseChipBackground = new SolidColorBrush(Color.FromRgb(0x2a, 0x12, 0x12));
+                LicenseChipBorder     = new SolidColorBrush(Color.FromRgb(0x99, 0x1b, 0x1b));
                 IsLicenseChipVisible = true;
                 IsLicenseBlocking = true;
                 break;
